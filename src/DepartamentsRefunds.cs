@@ -1,0 +1,9 @@
+/*
+ * Declares no members, so it carries only an object's presence.
+ */
+namespace Resto.Front.Api.TitanPosPlugin
+{
+    public class DepartamentsRefunds
+    {
+    }
+}

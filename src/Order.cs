@@ -1,0 +1,18 @@
+/*
+ * Describes an order by number, header, item list, table and place.
+ */
+using System.Collections.Generic;
+using Resto.Front.Api.Data.Menu;
+
+namespace Resto.Front.Api.TitanPosPlugin
+{
+	public class Order
+	{
+		public int number { get; set; }
+		public Header header { get; set; }
+		public List<Item> items { get; set; }
+
+		public int table { get; set; }
+		public int place { get; set; }
+	}
+}

@@ -1,0 +1,55 @@
+/*
+ * Models a shift report: cashier, document number and date, shift open state and date, first and
+ * last sale numbers, a Z-report flag, totals, and per-currency counters in CurrCounters.
+ */
+using System;
+using System.Collections.Generic;
+
+namespace Resto.Front.Api.TitanPosPlugin
+{
+    public class Report : Message
+    {
+        public CashInAll CashInAll { get; set; }
+
+        public string Cashier { get; set; }
+
+        public CumulativeTotals CumulativeTotals { get; set; }
+
+        public int CurrCount { get; set; }
+
+        public List<CurrCounter> CurrCounters { get; set; }
+
+        public DateTime DocDate { get; set; }
+
+        public int? DocNumber { get; set; }
+
+        /// <summary>
+        /// Error and Status hide the Message members of the same name, with Status here a
+        /// non-nullable int; code holding the object as a Message reads the base properties
+        /// instead.
+        /// </summary>
+        public string Error { get; set; }
+
+        public int FirstSaleNumber { get; set; }
+
+        public bool IsZReport { get; set; }
+
+        public int LastRollbackDocNumber { get; set; }
+
+        public int LastSaleNumber { get; set; }
+
+        public int RnSkko { get; set; }
+
+        public int SalesCount { get; set; }
+
+        public DateTime? ShiftOpenDate { get; set; }
+
+        public bool ShiftOpened { get; set; }
+
+        public int Status { get; set; }
+
+        public string UID { get; set; }
+
+        public int Unp { get; set; }
+    }
+}

@@ -1,0 +1,6 @@
+namespace Resto.Front.Api.TitanPosPlugin
+{
+    public class TaxTotals
+    {
+    }
+}

@@ -1,0 +1,515 @@
+/*
+ * Registers a fiscal cash register factory with the front and adds plugin-menu buttons for
+ * TitanPos shift, cashier, information, Z-report copy and receipt search actions. It also
+ * subscribes to order, user-session, bill-printing and cafe-session-closing notifications. Every
+ * registration result goes into one subscription list that Dispose releases. Three static storages
+ * are shared: order snapshots rewritten on each order change, a cash and income counter changed
+ * through ChangeCounter, and a StorageData list. The last two are cleared when the cafe session
+ * closes. The constructor must run before any static member, since those members read the storages
+ * it creates.
+ */
+using Newtonsoft.Json;
+using Newtonsoft.Json.Serialization;
+using Resto.Front.Api;
+using Resto.Front.Api.Attributes;
+using Resto.Front.Api.Attributes.JetBrains;
+using Resto.Front.Api.Data.Cheques;
+using Resto.Front.Api.Data.Common;
+using Resto.Front.Api.Data.Device.Results;
+using Resto.Front.Api.Data.Orders;
+using Resto.Front.Api.Data.Security;
+using Resto.Front.Api.Data.View;
+using Resto.Front.Api.Devices;
+using Resto.Front.Api.Exceptions;
+using Resto.Front.Api.TitanPosPlugin.Properties;
+using Resto.Front.Api.UI;
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using System.Xml.Linq;
+
+namespace Resto.Front.Api.TitanPosPlugin
+{
+    public enum MarkType
+    {
+        None,
+        UKZ,
+        SI
+    }
+
+    /// <summary>
+    /// String codes compared with TitanPosApi results; DoOpenSession checks ShiftClosed to decide
+    /// whether to close and reopen the shift.
+    /// </summary>
+    public static class ResponseCodes
+    {
+        public const string InitSuccess = "1";
+
+        public const string SessionAlreadyOpen = "4";
+
+        public const string ShiftClosed = "11";
+
+        public const string ShiftClosedError = "AVQFR_SHIFT_IS_CLOSED";
+    }
+
+    /// <summary>
+    /// Implements both observer interfaces so the same instance receives order changes and
+    /// user-session lists through the two OnNext overloads.
+    /// </summary>
+    [PluginLicenseModuleId(21016318)]
+    public class TitanPosPlugin : IFrontPlugin, IDisposable, IObserver<EntityChangedEventArgs<IOrder>>, IObserver<IReadOnlyList<IUser>>
+    {
+        /// <summary>
+        /// Every disposable returned by registrations, notification subscriptions and menu buttons
+        /// is collected here so Dispose can release them together.
+        /// </summary>
+        private readonly List<IDisposable> subscriptions;
+
+        /// <summary>
+        /// Cleared together with Counter in the cafe-session-closing handler.
+        /// </summary>
+        public static ListStorage<StorageData> OrderData { get; set; }
+
+        /// <summary>
+        /// Holds the running cash in the drawer and the total income, adjusted through
+        /// ChangeCounter and read by GetCash, GetIncome and the information button.
+        /// </summary>
+        public static Storage<CashRegisterCounter> Counter { get; set; }
+
+        /// <summary>
+        /// Snapshots of orders keyed by Id; it is created before the try block because the Update
+        /// call inside the try and OnNext both rely on it.
+        /// </summary>
+        public static Storage<OrderCounter> OrderCounter { get; set; }
+
+        /// <summary>
+        /// Plugin initialization
+        /// </summary>
+        public TitanPosPlugin()
+        {
+            OrderCounter = new Storage<OrderCounter>("orders.json");
+            subscriptions = new List<IDisposable>();
+            TitanPosConfiguration.LoadConfiguration();
+            
+            // On first run, or after the stored value has been blanked, the user-scoped session
+            // setting is seeded from the application-scoped initial key.
+            if (string.IsNullOrWhiteSpace(Settings.Default.session))
+            {
+                Settings.Default.session = Settings.Default.init_session_key;
+            }
+
+            var titanposCashRegisterFactory = new TitanPosCashRegisterFactory();
+
+            try
+            {
+                // регистрация устройства с указанием идентификатора и наименования драйвера фискальной кассы
+                subscriptions.Add(PluginContext.Operations.RegisterCashRegisterFactory(titanposCashRegisterFactory));
+
+
+                // Every bill cheque gets the configured register name placed in a left element
+                // before the header.
+                subscriptions.Add(PluginContext.Notifications.BillChequePrinting.Subscribe(guid => new ChequeExtensions { BeforeHeader = new XElement("left", Settings.Default.cashregister_name)}));
+            
+                subscriptions.Add(PluginContext.Notifications.OrderChanged.Subscribe(this));
+                // OrderData and Counter are created only after the factory registration succeeds,
+                // so a failed registration leaves them unset along with all menu buttons.
+                OrderData = new ListStorage<StorageData>("data.json");
+                Counter = new Storage<CashRegisterCounter>("counter.json");
+                // Guarantees the orders list exists so OnNext and its count log can work on it.
+                OrderCounter.Update(d =>
+                {
+                    if (d.orders == null)
+                    {
+                        d.orders = new List<TitanPosOrder>();
+                    }
+                });
+
+                // Each button handler receives a tuple whose first item is the view manager used
+                // for popups and dialogs.
+                subscriptions.Add(PluginContext.Operations.AddButtonToPluginsMenu("TitanPos: Открыть смену", (obj) => DoOpenSession(PluginContext.Operations.GetCurrentUser(), obj.Item1)));
+                
+                subscriptions.Add(PluginContext.Operations.AddButtonToPluginsMenu("TitanPos: Закрыть смену", (obj) => { DoZReport(PluginContext.Operations.GetCurrentUser(), obj.Item1); }));
+
+                // Makes the logged-in user the register's cashier by opening a TitanPos session
+                // under their name; the session and code outputs are discarded.
+                subscriptions.Add(PluginContext.Operations.AddButtonToPluginsMenu("TitanPos: Установить кассиром текущего пользователя", (obj) =>
+                {
+                    string session;
+                    string code;
+                    TitanPosApi.OpenSession(PluginContext.Operations.GetCurrentUser().Name, out session, out code);
+                }));
+
+                // Routes user-session changes to OnNext(IReadOnlyList<IUser>), which opens a
+                // session for the first open-session user holding the cashier role.
+                subscriptions.Add(PluginContext.Notifications.UserSessionChanged.Subscribe(this));
+
+                subscriptions.Add(PluginContext.Operations.AddButtonToPluginsMenu("TitanPos: Информация", (obj) => {
+                    try
+                    {
+                        // Null-conditional reads print an empty value instead of failing when the
+                        // counter or state is missing; any other exception is logged and no popup
+                        // appears.
+                        var counter = Counter.GetData();
+                        var state = TitanPosApi.GetState();
+                        obj.Item1.ShowOkPopup("Информация", $"Наличные в кассе: {counter?.cash}\nОбщая сумма прихода: {counter?.income}\nПриход за текущую смену: {state?.TotalSum}\nПоследний UID: {state?.DocNumber}\nНеотправленных документов: {state?.FirstDocNumber}\n");
+                    } catch (Exception ex)
+                    {
+                        PluginContext.Log.Error(ex.ToString());
+                    }
+                }));
+
+                subscriptions.Add(PluginContext.Operations.AddButtonToPluginsMenu("TitanPos: Печать копии Z отчета", (obj) =>
+                {
+                    // The result is null when the dialog is cancelled or returns another result
+                    // type, which ends the handler.
+                    var num = (obj.Item1.ShowInputDialog("Введите номер отчета", InputDialogTypes.Number, 0) as NumberInputDialogResult)?.Number;
+                    
+                    if (!num.HasValue)
+                        return;
+
+                    // A non-empty error text from the copy request is shown to the user.
+                    TitanPosApi.PrintZCopy(num.Value, out var error);
+
+                    if (!string.IsNullOrEmpty(error))
+                        obj.Item1.ShowErrorPopup(error);
+                }));
+
+                subscriptions.Add(PluginContext.Operations.AddButtonToPluginsMenu("TitanPos: Поиск чека", (obj) =>
+                {
+                    // Integer-only input comes back as a string; a cancelled dialog yields null.
+                    var num = ((obj.Item1.ShowExtendedInputDialog("Введите номер чека", "", new ExtendedInputDialogSettings { NumericInputMode = NumericInputMode.Integer, TabTitleNumericString = "Номер чека" })
+                        as StringInputDialogResult)?.Result);
+
+                    if (num == null)
+                        return;
+
+                    // The result is null when no document with that number is found, which the
+                    // next check reports to the user.
+                    var result = TitanPosApi.GetReceipt(int.Parse(num));
+
+                    if (result == null)
+                    {
+                        obj.Item1.ShowErrorPopup("Документ не найден");
+                        return;
+                    }
+
+                    var text = GetChequeText(result);
+
+                    if (text.Split(new[] { '\n', '\r' }, StringSplitOptions.RemoveEmptyEntries).Count() > 20)
+                    {
+                        var bool_result = obj.Item1.ShowYesNoPopup("Информация о чеке", $"{text.Split(new[] { '\n', '\r' }, StringSplitOptions.RemoveEmptyEntries).Take(20).Aggregate((a, b) => a + "\n" + b)}\r\nПоказать далее?");
+
+                        if (!bool_result)
+                            return;
+
+                        bool_result = obj.Item1.ShowYesNoPopup("Информация о чеке", $"{text.Split(new[] { '\n', '\r' }, StringSplitOptions.RemoveEmptyEntries).Skip(20).Aggregate((a, b) => a + "\n" + b)}", "Распечатать", "Закрыть");
+
+                        if (!bool_result)
+                            return;
+
+                        // Printing uses the number typed in, not a value taken from the fetched
+                        // receipt.
+                        TitanPosApi.PrintCopy(int.Parse(num));
+                        return;
+                    }
+
+                    bool printResult = obj.Item1.ShowYesNoPopup("Информация о чеке", text, "Распечатать", "Закрыть");
+                    
+                    if (printResult)
+                    {
+                        TitanPosApi.PrintCopy(int.Parse(num));
+                    }
+                }));
+
+                // Closing the cafe session resets stored order data and the cash and income
+                // counters, so they start from zero in the next session.
+                subscriptions.Add(PluginContext.Notifications.CafeSessionClosing.Subscribe(a =>
+                {
+                    OrderData.RemoveAllData();
+                    Counter.RemoveAllData();
+                }));
+            }
+            catch (LicenseRestrictionException licenseRestrictionException)
+            {
+                PluginContext.Log.Warn(licenseRestrictionException.Message);
+                // завершение работы Front, если плагин не удалось зарегистрировать из-за ограничений вызванных лицензией
+                PluginContext.Shutdown();
+                return;
+            }
+            catch (PaymentSystemRegistrationException paymentSystemRegistrationException)
+            {
+                // Logs the factory's code name and the reason, then shuts the front down as in the
+                // license case.
+                PluginContext.Log.WarnFormat("'{0}' wasn't registered. Reason: {1}", titanposCashRegisterFactory.CodeName, paymentSystemRegistrationException.Message);
+                PluginContext.Shutdown();
+                return;
+            }
+
+            // Reached only when neither registration exception was thrown.
+            PluginContext.Log.InfoFormat("'{0}' was successfully registered on server.", titanposCashRegisterFactory.CodeName);
+        }
+
+        /// <summary>
+        /// Builds a plain-text view of the receipt row by row through FormatLine; if anything
+        /// throws, the text built up to that point is returned and the error logged.
+        /// </summary>
+        private string GetChequeText(Sale response)
+        {
+            string chequeText = "";
+
+            try
+            {
+                // The refund flag alone decides between the refund and sale labels.
+                chequeText += FormatLine("Тип чека", response.Refund ? "ВОЗВРАТ" : "ПРОДАЖА");
+
+                chequeText += FormatLine("Номер чека", response.Number);
+
+                if (response.Lines != null)
+                {
+                    chequeText += "\nСостав чека:\n";
+                    if (response.Lines != null)
+                    {
+                        foreach (var item in response.Lines)
+                        {
+                            chequeText += GetItemText(item);
+                        }
+                    }
+                }
+
+                // A zero or negative total is left out of the text.
+                if (response.TotalSum > 0)
+                    chequeText += FormatLine("Сумма операции", response.TotalSum.ToString());
+
+                if (response.Payments != null)
+                {
+                    chequeText += "\nОплаты:\n";
+                    foreach (var payment in response.Payments)
+                    {
+                        // The payment's own description wins; only when it is null is a name
+                        // chosen from the type flag, and the amount is always shown with two
+                        // decimals.
+                        chequeText += FormatLine(payment.Description ?? GetPaymentName(payment.TypeFlag), payment.Sum.ToString("0.00"));
+                    }
+                }
+
+                return chequeText;
+            }
+            catch (Exception ex)
+            {
+                PluginContext.Log.Error(ex.ToString());
+                return chequeText;
+            }
+        }
+
+        /// <summary>
+        /// Produces a row with name plus barcode against quantity times price and total, for
+        /// example 2 * 150 = 300, followed by a discount row with an empty left side when the
+        /// discount is not zero.
+        /// </summary>
+        private string GetItemText(Item item)
+        {
+            string nameLine = item.Goods.Name + " " + item.Goods?.Barcode;
+            string priceLine = item.Quantity.ToString() + " * " + item.Price.ToString() + " = ";
+            priceLine += item.TotalSum.ToString();
+
+            if (item.DiscountSum != 0)
+            {
+                return FormatLine(nameLine, priceLine) + FormatLine("", "Скидка: " + item.DiscountSum.ToString());
+            }
+
+            return FormatLine(nameLine, priceLine);
+        }
+
+        /// <summary>
+        /// Type flag 1 maps to cash, 2 to bank card, and anything else to other methods.
+        /// </summary>
+        private string GetPaymentName(int payment_type)
+        {
+            return payment_type switch
+            {
+                1 => "Наличные",
+                2 => "Банковская карта",
+                _ => "Др. способами",
+            };
+        }
+
+        /// <summary>
+        /// Lays out a 60-character row with the label on the left and the value at the right edge.
+        /// For example, an 8-character label and a 7-character value total 15, so the label is
+        /// padded to 53 and the row is exactly 60 characters. When both together reach 60 or more
+        /// they are joined with one space and run past the width.
+        /// </summary>
+        string FormatLine(string line1, string line2)
+        {
+            // A null value is treated as empty so the length arithmetic works.
+            if (line2 == null)
+                line2 = "";
+
+            int charsInLine = 60;
+            if (line1.Length + line2.Length < charsInLine)
+            {
+                return line1.PadRight(charsInLine - line2.Length) + line2 + "\n";
+            }
+            return line1 + " " + line2 + "\n";
+        }
+
+        /// <summary>
+        /// Adds signed deltas to both counters inside one Update, so a negative cash value lowers
+        /// the drawer amount; it relies on Counter having been created by the constructor.
+        /// </summary>
+        public static void ChangeCounter(decimal cash, decimal income)
+        {
+            PluginContext.Log.Info("Change Cash: " + cash + ", income: " + income);
+            Counter.Update(c =>
+            {
+                c.cash += cash;
+                c.income += income;
+            });
+        }
+
+        public static decimal GetCash()
+        {
+            // Reads the stored cash amount and logs it before returning.
+            var data = Counter.GetData().cash;
+            PluginContext.Log.Info("Cash: " + data);
+            return data;
+        }
+
+        public static decimal GetIncome()
+        {
+            var data = Counter.GetData().income;
+            PluginContext.Log.Info("Income: " + data);
+            return data;
+        }
+
+        /// <summary>
+        /// Closing session (z-report)
+        /// </summary>
+        /// <returns></returns>
+        public CashRegisterResult DoZReport(IUser user, IViewManager viewManager)
+        {
+            // The close call passes the user's name as cashier; afterwards the user Id is stored
+            // and settings saved.
+            TitanPosApi.CloseSession(user.Name, out var error);
+            Settings.Default.userId = user.Id;
+            Settings.Default.Save();
+            return null;
+        }
+
+        /// <summary>
+        /// Openning session
+        /// </summary>
+        /// <param name="user"></param>
+        /// <param name="viewManager"></param>
+        public void DoOpenSession(IUser user, IViewManager viewManager)
+        {
+            // The user Id is saved before any register call, so it is stored even when opening
+            // fails.
+            Settings.Default.userId = user.Id;
+            Settings.Default.Save();
+            TitanPosApi.OpenSession(user.Name, out var error, out var err_code);
+            TitanPosApi.OpenShift(out error, out err_code);
+
+            // When opening the shift reports code 11 (ResponseCodes.ShiftClosed), the same
+            // CloseSession call that DoZReport makes is issued and OpenShift is tried once more;
+            // the retry's result is not checked again.
+            if (!string.IsNullOrEmpty(err_code) && err_code == ResponseCodes.ShiftClosed)
+            {
+                TitanPosApi.CloseSession(user.Name, out error);
+                TitanPosApi.OpenShift(out error, out err_code);
+            }
+        }
+
+        public void OnNext(EntityChangedEventArgs<IOrder> eventArgs)
+        {
+            try
+            {
+                PluginContext.Log.Info($"Order changed");
+                // Notifications without an order entity are skipped before any storage access.
+                if (eventArgs.Entity == null)
+                {
+                    return;
+                }
+                OrderCounter.Update(data =>
+                {
+                    if (data.orders == null)
+                    {
+                        data.orders = new List<TitanPosOrder>();
+                    }
+                    // Snapshot of the order; DiscountSum is FullSum minus ResultSum, so a full sum
+                    // of 1000 and a result sum of 850 give 150.
+                    TitanPosOrder order = new TitanPosOrder
+                    {
+                        Id = eventArgs.Entity.Id,
+                        ResultSum = eventArgs.Entity.ResultSum,
+                        Status = eventArgs.Entity.Status,
+                        StornedOrderId = eventArgs.Entity.StornedOrderId,
+                        DiscountSum = eventArgs.Entity.FullSum - eventArgs.Entity.ResultSum
+                    };
+
+                    // An entry with the same Id is overwritten, otherwise the snapshot is
+                    // appended, so repeated changes of one order update its entry in place.
+                    var index = data.orders.FindIndex(x => x.Id == eventArgs.Entity.Id);
+
+                    if (index >= 0)
+                    {
+                        PluginContext.Log.Info($"Order exists");
+                        data.orders[index] = order;
+                    }
+                    else
+                    {
+                        PluginContext.Log.Info($"Add new order");
+                        data.orders.Add(order);
+                    }
+                });
+                // Exceptions from storage access are logged here rather than thrown to the
+                // notification source.
+                PluginContext.Log.Info($"Current data in order storage: {OrderCounter.GetData().orders.Count}");
+            }
+            catch (Exception ex)
+            {
+                PluginContext.Log.Error(ex.ToString());
+            }
+        }
+        public void OnError(Exception error)
+        { }
+
+        public void OnCompleted()
+        { }
+
+        /// <summary>
+        /// Releases every collected subscription, skipping null entries.
+        /// </summary>
+        public void Dispose()
+        {
+            foreach (var subscription in subscriptions)
+            {
+                subscription?.Dispose();
+            }
+        }
+
+        public void OnNext(IReadOnlyList<IUser> ctx)
+        {
+            try
+            {
+                // Only the first user with an open session and a role whose name matches the
+                // cashier_role setting gets a TitanPos session; the loop stops there.
+                foreach (var user in ctx)
+                {
+                    PluginContext.Log.Info($"User {user.Name} session is {user.IsSessionOpen}");
+                    if (user.IsSessionOpen)
+                    {
+                        if (user.GetUserRoles().Any(x => x.Name == Settings.Default.cashier_role))
+                        {
+                            TitanPosApi.OpenSession(user.Name, out var error, out var err_code);
+                            break;
+                        }
+                    }
+                }
+            } catch (Exception ex)
+            {
+                PluginContext.Log.Error(ex.ToString());
+            }
+        }
+    }
+}
