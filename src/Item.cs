@@ -4,15 +4,6 @@
  */
 namespace Resto.Front.Api.TitanPosPlugin
 {
-	public class Code
-	{
-		public int CodeType { get; set; }
-
-		public string Barcode { get; set; }
-
-		public string Name { get; set; }
-	}
-
 	public class Item
 	{		
 		public decimal Price { get; set; }

@@ -2,7 +2,6 @@
  * Describes an order by number, header, item list, table and place.
  */
 using System.Collections.Generic;
-using Resto.Front.Api.Data.Menu;
 
 namespace Resto.Front.Api.TitanPosPlugin
 {

@@ -1,7 +1,6 @@
 /*
  * Pairs an Order with its order_id kept as a string.
  */
-using Resto.Front.Api.Data.Menu;
 
 namespace Resto.Front.Api.TitanPosPlugin
 {

@@ -1,7 +1,7 @@
 /*
  * Defines the sale document and its wrappers: Sale extends Message with header and footer text,
  * item lines, payments, discount and total sums, a refund flag and a number, and SaleData pairs it
- * with comments nested as top, doc and info blocks, each with before and after text. RefundData
+ * with comments nested as top, doc and info blocks, each with before and after text; RefundData.cs
  * carries a Sale under money_back, and Totals holds sums as strings.
  */
 using System.Collections.Generic;
@@ -60,9 +60,4 @@ namespace Resto.Front.Api.TitanPosPlugin
 
         public string after { get; set; } 
    }
-
-    public class RefundData
-    {
-        public Sale money_back { get; set; }
-    }
 }

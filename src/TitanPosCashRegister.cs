@@ -32,7 +32,7 @@ namespace Resto.Front.Api.TitanPosPlugin
     /// application-domain boundary, and InitializeLifetimeService returning null keeps the remote
     /// proxy from expiring.
     /// </summary>
-    internal sealed class TitanPosCashRegister : MarshalByRefObject, ICashRegister, IDevice, IDisposable
+    internal sealed partial class TitanPosCashRegister : MarshalByRefObject, ICashRegister, IDevice, IDisposable
     {
         /// <summary>
         /// Static, so it is shared by every instance. The constructor and Setup overwrite it, Start
