@@ -23,13 +23,6 @@ namespace Resto.Front.Api.TitanPosPlugin
 
         public int? DocNumber { get; set; }
 
-        /// <summary>
-        /// Error and Status hide the Message members of the same name, with Status here a
-        /// non-nullable int; code holding the object as a Message reads the base properties
-        /// instead.
-        /// </summary>
-        public string Error { get; set; }
-
         public int FirstSaleNumber { get; set; }
 
         public bool IsZReport { get; set; }
@@ -45,8 +38,6 @@ namespace Resto.Front.Api.TitanPosPlugin
         public DateTime? ShiftOpenDate { get; set; }
 
         public bool ShiftOpened { get; set; }
-
-        public int Status { get; set; }
 
         public string UID { get; set; }
 
