@@ -271,14 +271,14 @@ namespace Resto.Front.Api.TitanPosPlugin
         }
 
         /// <summary>
-        /// A closed shift is not treated as an error. The error code AVQFR_SHIFT_IS_CLOSED is
+        /// A closed shift is not treated as an error. The error text AVQFR_SHIFT_IS_CLOSED is
         /// checked before CheckError and returns a result holding only nulls, while any other error
         /// throws.
         /// </summary>
         public CashRegisterResult GetCashRegisterData(GetCashRegisterStatusTask task)
         {
             var report = TitanPosApi.XReport(out var error, out var errorcode);
-            if (errorcode == "AVQFR_SHIFT_IS_CLOSED") return new CashRegisterResult(null, null, null);
+            if (error == "AVQFR_SHIFT_IS_CLOSED") return new CashRegisterResult(null, null, null);
             CheckError(error);
             return new CashRegisterResult(
                 GetCashSum(report),
@@ -297,7 +297,7 @@ namespace Resto.Front.Api.TitanPosPlugin
         {
             var report = TitanPosApi.XReport(out var error, out var errorcode);
 
-            if (errorcode == "AVQFR_SHIFT_IS_CLOSED") return new CashRegisterResult(null, null, null);
+            if (error == "AVQFR_SHIFT_IS_CLOSED") return new CashRegisterResult(null, null, null);
             
             CheckError(error);
 
@@ -455,11 +455,11 @@ namespace Resto.Front.Api.TitanPosPlugin
             // A closed shift, reported either by the deposit or by the X report that follows,
             // returns a result holding only nulls instead of throwing.
             TitanPosApi.PayIn(task.Sum, cashier.Name, out var error, out var errorcode);
-            if (errorcode == "AVQFR_SHIFT_IS_CLOSED") return new CashRegisterResult(null, null, null);
+            if (error == "AVQFR_SHIFT_IS_CLOSED") return new CashRegisterResult(null, null, null);
             CheckError(error);
             var report = TitanPosApi.XReport(out error, out errorcode);
 
-            if (errorcode == "AVQFR_SHIFT_IS_CLOSED") return new CashRegisterResult(null, null, null);
+            if (error == "AVQFR_SHIFT_IS_CLOSED") return new CashRegisterResult(null, null, null);
 
             CheckError(error);
 

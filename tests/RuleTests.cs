@@ -75,6 +75,10 @@ namespace TitanPosPlugin.Tests
         {
             Front.OpenShift();
             Front.Host.PressButton("TitanPos: Закрыть смену");
+            // A closed shift gives the all-null register data and leaves the register working.
+            var data = Front.Host.CashRegister.GetCashRegisterData(new Resto.Front.Api.Data.Device.Tasks.GetCashRegisterStatusTask());
+            Assert.Null(data.CashSum);
+            Assert.Equal(Resto.Front.Api.Data.Device.State.Activated, Front.Host.CashRegister.GetDeviceInfo().State);
             var order = Front.Host.ChangeOrder(601, Resto.Front.Api.Data.Orders.OrderStatus.Bill, 0, 0);
             var task = Front.Host.Sale(order, new[] { "Вода*100*1", "cash=100" });
             Assert.Throws<Resto.Front.Api.Exceptions.PaymentActionFailedException>(() =>
