@@ -1,7 +1,7 @@
 // Stand-in for the front program that loads the plug-in: it fills PluginContext with its own
-// services (console log, data folder, menu, notifications, users and orders), creates the plug-in
-// as the front does, creates the cash register from the registered factory and carries out typed
-// commands against them.
+// services (console log, data folder, menu, notifications, users kept in the data folder and
+// orders), creates the plug-in as the front does, creates the cash register from the registered
+// factory and carries out typed commands against them.
 using System;
 using System.Collections.Generic;
 using System.Globalization;
@@ -29,6 +29,7 @@ namespace Host
         public const string PluginFile = "Resto.Front.Api.TitanPosPlugin.dll";
 
         private readonly string dataDirectory;
+        private readonly string usersFile;
         private readonly TextWriter output;
         private readonly Subject<EntityChangedEventArgs<IOrder>> orderChanged = new Subject<EntityChangedEventArgs<IOrder>>();
         private readonly Subject<IReadOnlyList<IUser>> userSessionChanged = new Subject<IReadOnlyList<IUser>>();
@@ -41,6 +42,8 @@ namespace Host
             this.dataDirectory = dataDirectory;
             this.output = output;
             Directory.CreateDirectory(dataDirectory);
+            usersFile = Path.Combine(dataDirectory, "users.json");
+            if (File.Exists(usersFile)) Users.AddRange(JsonConvert.DeserializeObject<List<User>>(File.ReadAllText(usersFile)));
             ViewManager = new ConsoleViewManager(input, output);
             PluginContext.Log = this;
             PluginContext.Operations = this;
@@ -138,6 +141,7 @@ namespace Host
             }
             user.IsSessionOpen = true;
             CurrentUser = user;
+            File.WriteAllText(usersFile, JsonConvert.SerializeObject(Users));
             userSessionChanged.OnNext(Users.ToList());
             return user;
         }

@@ -2,6 +2,7 @@
 // from typed commands and hands to the plug-in through the API's interfaces.
 using System;
 using System.Collections.Generic;
+using Newtonsoft.Json;
 using Resto.Front.Api.Data.Orders;
 using Resto.Front.Api.Data.Payments;
 using Resto.Front.Api.Data.Security;
@@ -17,6 +18,7 @@ namespace Host
     {
         public Guid Id { get; set; } = Guid.NewGuid();
         public string Name { get; set; }
+        [JsonIgnore]
         public bool IsSessionOpen { get; set; }
         public List<Role> Roles { get; } = new List<Role>();
         public IEnumerable<IRole> GetUserRoles() => Roles;
