@@ -31,7 +31,10 @@ namespace TitanPosPlugin.Tests
 
         static Front()
         {
-            Settings.Default.Reset();
+            // Mono's Reset reloads the values saved by an earlier run, so the ones Start reads are blanked.
+            Settings.Default.userId = Guid.Empty;
+            Settings.Default.session = "";
+            Settings.Default.Save();
             var url = "http://localhost:" + new Random().Next(20000, 40000) + "/tsrv";
             Server = new TitanPosServer(url);
             Server.Start();
