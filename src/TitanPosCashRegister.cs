@@ -127,13 +127,14 @@ namespace Resto.Front.Api.TitanPosPlugin
                 // RemoveDevice blank it, so after a clean stop this is skipped.
                 if (!string.IsNullOrEmpty(Properties.Settings.Default.session)) TitanPosApi.ClearSession(Properties.Settings.Default.session);
                 TitanPosApi.Init(out var error);
+                CheckError(error);
 
                 // userId is written by DoOpenSession and DoZReport. Guid.Empty means no user has
                 // been stored yet, so no session is opened.
                 if (Properties.Settings.Default.userId != Guid.Empty)
                 {
-                    // The out error replaces the one from Init, so when a user is stored only the
-                    // session-opening error is checked below.
+                    // Init's error was checked above, so only the session-opening error is left
+                    // to check below.
                     TitanPosApi.OpenSession(PluginContext.Operations.GetUserById(Properties.Settings.Default.userId).Name, out error, out string session);
                 }
 
@@ -167,6 +168,7 @@ namespace Resto.Front.Api.TitanPosPlugin
             Properties.Settings.Default.Save();
 
             TitanPosApi.OpenSession(user.Name, out string error, out string session);
+            CheckError(error);
             TitanPosApi.OpenShift(out error, out session);
 
             // Starts the shift with an empty order list, so DoZReport counts only the orders
@@ -191,8 +193,8 @@ namespace Resto.Front.Api.TitanPosPlugin
                 return GetCashRegisterData();
             }
 
-            // Otherwise the error of the last OpenShift call decides the outcome. The OpenSession
-            // error was overwritten by it and is not checked.
+            // Otherwise the error of the last OpenShift call decides the outcome; the OpenSession
+            // error was checked before the shift was opened.
             CheckError(error);
 
             return GetCashRegisterData();
@@ -312,8 +314,8 @@ namespace Resto.Front.Api.TitanPosPlugin
 
         /// <summary>
         /// Summarises the shift's stored orders and sends the counts and sums to SetOrders. It then
-        /// empties the order storage and closes the session; the report returned by the close
-        /// supplies the final totals.
+        /// closes the session and, once that succeeded, empties the order storage; the report
+        /// returned by the close supplies the final totals.
         /// </summary>
         public CashRegisterResult DoZReport(ICafeSession session, ZReportTask task, Data.Security.IUser user, IViewManager viewManager)
         {
@@ -358,12 +360,6 @@ namespace Resto.Front.Api.TitanPosPlugin
                 open_shift_count, open_shift_sum
                 );
 
-            // The storage is emptied and saved before CloseSession is called and before its error
-            // is checked.
-            TitanPosPlugin.OrderCounter.RemoveAllData();
-            TitanPosPlugin.OrderCounter.Save();
-
-
             var report = TitanPosApi.CloseSession(user.Name, out var error);
 
             // Stores the closing user, so Start reopens a session under this name.
@@ -371,6 +367,11 @@ namespace Resto.Front.Api.TitanPosPlugin
             Properties.Settings.Default.Save();
 
             CheckError(error);
+
+            // The storage is emptied and saved only once the shift is closed, so a retried Z
+            // report sends the same statistics.
+            TitanPosPlugin.OrderCounter.RemoveAllData();
+            TitanPosPlugin.OrderCounter.Save();
             return new CashRegisterResult(
                 GetCashSum(report),
                 GetIncomeSum(report),
@@ -617,12 +618,12 @@ namespace Resto.Front.Api.TitanPosPlugin
                     else
                     {
                         // Any other order is refunded line by line, as built by GetRefundRequests.
-                        // Each refund's error goes through CheckError, so a failure throws
-                        // DeviceNotStartedException and refunds already sent stay sent.
+                        // Each refund's error goes through CheckErrorPayment, so a failure throws
+                        // PaymentActionFailedException and refunds already sent stay sent.
                         foreach (var request in GetRefundRequests(chequeTask))
                         {
                             data_cheque = TitanPosApi.Refund(request.money_back, out error);
-                            CheckError(error);
+                            CheckErrorPayment(error);
                         }
                     }
 
@@ -860,7 +861,7 @@ namespace Resto.Front.Api.TitanPosPlugin
         /// Scales each payment by sum/full and rounds it to cents. The rounding residue is added to
         /// the last payment, so the parts add up exactly to sum. Example: payments of 100, 100 and
         /// 100, full 300, sum 100 give 33.33, 33.33 and 33.34. A full of zero throws
-        /// DivideByZeroException.
+        /// DivideByZeroException; an empty payment list gives an empty list.
         /// </summary>
         private List<Payment> GetPayments(List<Payment> payments, decimal full, decimal sum)
         {
@@ -887,7 +888,7 @@ namespace Resto.Front.Api.TitanPosPlugin
 
             PluginContext.Log.Info("Rest_sum: " + rest_sum);
 
-            if (rest_sum != 0)
+            if (rest_sum != 0 && result_payments.Count > 0)
             {
                 PluginContext.Log.Info("Payment was: " + result_payments.LastOrDefault().Sum);
 
@@ -1060,11 +1061,11 @@ namespace Resto.Front.Api.TitanPosPlugin
                 TotalSum = item.Sum ?? 0,
             };
             
-            // A net markup is moved into the price. Example: price 100, quantity 2 and a markup of
-            // 20 give a discount of -20, which becomes price 120 with discount 0.
+            // A net markup is moved into the price per unit. Example: price 100, quantity 2 and a
+            // markup of 20 give a discount of -20, which becomes price 110 with discount 0.
             if (result.DiscountSum < 0)
             {
-                result.Price -= result.DiscountSum;
+                result.Price -= result.DiscountSum / result.Quantity;
                 result.DiscountSum = 0;
             }
 
@@ -1077,7 +1078,7 @@ namespace Resto.Front.Api.TitanPosPlugin
             PluginContext.Log.Info($"Diff: {result.Price * result.Quantity - result.TotalSum}");
 
             // The final discount is always price times quantity minus total, rounded to cents,
-            // whatever was set above. With the markup example and a total of 240 it is 0.
+            // whatever was set above. With the markup example and a total of 220 it is 0.
             result.DiscountSum = Math.Round(result.Price * result.Quantity - result.TotalSum, 2);
             return result;
         }

@@ -137,9 +137,8 @@ namespace Resto.Front.Api.TitanPosPlugin
                         if (itemNumber == null)
                             return;
                             
-                        // Int32.Parse throws on non-numeric or too-large input; the catch below
-                        // only logs it.
-                        var response = TitanPosApi.GetReceipt(Int32.Parse(itemNumber));
+                        // A non-numeric or too-large number finds no document.
+                        var response = Int32.TryParse(itemNumber, out var chequeNumber) ? TitanPosApi.GetReceipt(chequeNumber) : null;
                         
                         if (response != null)
                         {

@@ -141,7 +141,7 @@ namespace Resto.Front.Api.TitanPosPlugin
         /// </summary>
         private string GetItemText(Item item)
         {
-            string nameLine = item.Goods.Name + " " + item.Goods?.Barcode;
+            string nameLine = item.Goods?.Name + " " + item.Goods?.Barcode;
             string priceLine = item.Quantity.ToString() + " * " + item.Price.ToString() + " = ";
             priceLine += item.TotalSum.ToString();
 
@@ -222,10 +222,12 @@ namespace Resto.Front.Api.TitanPosPlugin
         public CashRegisterResult DoZReport(IUser user, IViewManager viewManager)
         {
             // The close call passes the user's name as cashier; afterwards the user Id is stored
-            // and settings saved.
+            // and settings saved, and a failed close is shown to the user.
             TitanPosApi.CloseSession(user.Name, out var error);
             Settings.Default.userId = user.Id;
             Settings.Default.Save();
+            if (!string.IsNullOrEmpty(error))
+                viewManager.ShowErrorPopup(error);
             return null;
         }
 
@@ -241,16 +243,25 @@ namespace Resto.Front.Api.TitanPosPlugin
             Settings.Default.userId = user.Id;
             Settings.Default.Save();
             TitanPosApi.OpenSession(user.Name, out var error, out var err_code);
+            if (!string.IsNullOrEmpty(error))
+            {
+                viewManager.ShowErrorPopup(error);
+                return;
+            }
             TitanPosApi.OpenShift(out error, out err_code);
 
             // When opening the shift reports code 11 (ResponseCodes.ShiftClosed), the same
             // CloseSession call that DoZReport makes is issued and OpenShift is tried once more;
-            // the retry's result is not checked again.
+            // the retry's result is not checked for code 11 again.
             if (!string.IsNullOrEmpty(err_code) && err_code == ResponseCodes.ShiftClosed)
             {
                 TitanPosApi.CloseSession(user.Name, out error);
                 TitanPosApi.OpenShift(out error, out err_code);
             }
+
+            // An error left by the last OpenShift call is shown to the user.
+            if (!string.IsNullOrEmpty(error))
+                viewManager.ShowErrorPopup(error);
         }
 
         public void OnNext(EntityChangedEventArgs<IOrder> eventArgs)

@@ -62,6 +62,14 @@ namespace TitanPosPlugin.Tests
             host.PressButton("TitanPos: Открыть смену");
             Assert.True(TitanPosApi.GetState().ShiftOpened);
             Assert.Contains(Front.Server.Printed, p => p.StartsWith("Z-ОТЧЕТ"));
+
+            // A register that can't be reached is shown to the user.
+            var server = TitanPosApi.Server;
+            var shown = Front.Output.ToString().Length;
+            TitanPosApi.Server = "http://localhost:1/tsrv";
+            host.PressButton("TitanPos: Открыть смену");
+            TitanPosApi.Server = server;
+            Assert.Contains("[Ошибка]", Front.Output.ToString().Substring(shown));
         }
 
         [Fact]
@@ -70,6 +78,9 @@ namespace TitanPosPlugin.Tests
             Front.OpenShift();
             host.PressButton("TitanPos: Закрыть смену");
             Assert.False(TitanPosApi.GetState().ShiftOpened);
+            // Closing it again fails, and the register's error is shown.
+            host.PressButton("TitanPos: Закрыть смену");
+            Assert.EndsWith("[Ошибка] AVQFR_SHIFT_IS_CLOSED" + Environment.NewLine, Front.Output.ToString());
         }
 
         [Fact]
@@ -91,6 +102,14 @@ namespace TitanPosPlugin.Tests
             var refund = host.CashRegister.DoCheque(host.Return(order, false), host.ViewManager, host, host);
             Assert.Equal(before.CashSum, refund.CashSum);
             Assert.Equal(before.TotalIncomeSum, refund.TotalIncomeSum);
+
+            // A refund whose result sum is zero goes out line by line with no payments.
+            var free = host.ChangeOrder(103, OrderStatus.Bill, 0, 0);
+            host.CashRegister.DoCheque(host.Sale(free, new[] { "Хлеб*50*1", "Соус*30*1", "card=80" }), host.ViewManager, host, host);
+            host.CashRegister.DoCheque(host.Sale(host.ChangeOrder(104, OrderStatus.Bill, 0, 0), new[] { "Вода*100*1", "card=100" }), host.ViewManager, host, host);
+            var zero = host.Return(free, false);
+            zero.ResultSum = 0;
+            Assert.NotNull(host.CashRegister.DoCheque(zero, host.ViewManager, host, host).DocumentNumber);
         }
 
         [Fact]
@@ -121,6 +140,12 @@ namespace TitanPosPlugin.Tests
             Front.Answers.Lines.Enqueue(z.DocumentNumber);
             host.PressButton("TitanPos: Печать копии Z отчета");
             Assert.StartsWith("КОПИЯ Z-ОТЧЕТА", Front.Server.Printed.Last());
+
+            // A Z report the register refuses keeps the shift's orders for the next try.
+            var kept = host.ChangeOrder(202, OrderStatus.Deleted, 100, 100);
+            Assert.Throws<DeviceNotStartedException>(() => host.CashRegister.DoZReport(new CafeSession(), new ZReportTask(), host.CurrentUser, host.ViewManager));
+            host.CashRegister.Start();
+            Assert.Contains(Resto.Front.Api.TitanPosPlugin.TitanPosPlugin.OrderCounter.GetData().orders, o => o.Id == kept.Id);
         }
 
         [Fact]
