@@ -123,6 +123,7 @@ namespace Resto.Front.Api.TitanPosPlugin
                 }
 
                 TitanPosApi.Init(out var error);
+                CheckError(error);
 
                 if (!Guid.Empty.Equals(Properties.Settings.Default.userId))
                 {
@@ -154,6 +155,7 @@ namespace Resto.Front.Api.TitanPosPlugin
             Properties.Settings.Default.userId = user.Id;
             Properties.Settings.Default.Save();
             TitanPosApi.OpenSession(user.Name, out var error, out var json);
+            CheckError(error);
 
             TitanPosApi.OpenShift(out error, out json);
 
@@ -301,12 +303,13 @@ namespace Resto.Front.Api.TitanPosPlugin
             decimal sumact = orders.Where(x => x.Status == OrderStatus.New || x.Status == OrderStatus.Bill).Sum(x => x.ResultSum);
             // The statistics are sent before CloseSession so that they go with the shift closing.
             TitanPosApi.SetOrders(qty, sum, qtyret, sumret, qtydisc, sumdisc, qtydel, sumdel, qtyact, sumact);
-            TitanPosPlugin.OrderCounter.RemoveAllData();
-            TitanPosPlugin.OrderCounter.Save();
             Report report = TitanPosApi.CloseSession(user.Name, out var error);
             Properties.Settings.Default.userId = user.Id;
             Properties.Settings.Default.Save();
             CheckError(error);
+            // Emptied only once the shift is closed, so a retried Z report sends the same statistics.
+            TitanPosPlugin.OrderCounter.RemoveAllData();
+            TitanPosPlugin.OrderCounter.Save();
 
             return new CashRegisterResult(GetCashSum(report), GetIncomeSum(report), shift_number, serial, report.DocNumber, null, null);
         }
@@ -482,7 +485,7 @@ namespace Resto.Front.Api.TitanPosPlugin
                         foreach (RefundData refundRequest in GetRefundRequests(chequeTask))
                         {
                             deposit = TitanPosApi.Refund(refundRequest.money_back, out error);
-                            CheckError(error);
+                            CheckErrorPayment(error);
                         }
                     }
                     else
@@ -528,7 +531,7 @@ namespace Resto.Front.Api.TitanPosPlugin
                     if (chequeTask.Sales.Count > 0)
                     {
                         GetSaleRequest(chequeTask, IssuingCash, order);
-                        deposit = TitanPosApi.Sale(GetSaleRequest(chequeTask, 0, order), chequeTask.OrderId, chequeTask.PrepaymentIds.Count > 0, out error,chequeTask.OfdEmail, chequeTask.TextAfterCheque.ToString(), chequeTask.IsOfdElectronicChequeOnly);
+                        deposit = TitanPosApi.Sale(GetSaleRequest(chequeTask, 0, order), chequeTask.OrderId, chequeTask.PrepaymentIds.Count > 0, out error,chequeTask.OfdEmail, chequeTask.TextAfterCheque?.ToString(), chequeTask.IsOfdElectronicChequeOnly);
                         CheckErrorPayment(error);
                     }
 
@@ -674,8 +677,9 @@ namespace Resto.Front.Api.TitanPosPlugin
             PluginContext.Log.Info("Rest_sum: " + rest_sum.ToString());
 
             // The rounding remainder is added to the last payment only, so that one payment can
-            // differ from its exact proportion by a cent or more.
-            if (rest_sum != 0)
+            // differ from its exact proportion by a cent or more. With no payments there is none
+            // to take it.
+            if (rest_sum != 0 && newPayments.Count > 0)
             {
                 PluginContext.Log.Info("Payment was: " + newPayments.LastOrDefault().Sum.ToString());
                 newPayments.LastOrDefault().Sum += rest_sum;
@@ -814,11 +818,12 @@ namespace Resto.Front.Api.TitanPosPlugin
                 TotalSum = item.Sum.GetValueOrDefault(),
             };
 
-            // When the surcharge exceeds the discount, the difference is moved into the price.
-            // Example: price 100 with discount −10 becomes price 110 with discount 0.
+            // When the surcharge exceeds the discount, the difference per unit is moved into the
+            // price. Example: price 100, quantity 2 with discount −20 becomes price 110 with
+            // discount 0.
             if (dev_item.DiscountSum < 0)
             {
-                dev_item.Price = dev_item.Price - dev_item.DiscountSum;
+                dev_item.Price = dev_item.Price - dev_item.DiscountSum / dev_item.Quantity;
                 dev_item.DiscountSum = 0;
             }
 
