@@ -155,7 +155,7 @@ namespace Resto.Front.Api.TitanPosPlugin
                                                 strlist.Skip(20).Aggregate((a, b) => a + "\n" + b), "Распечатать", "Закрыть");
                                     if (yesNoResult2)
                                     {
-                                        TitanPosApi.PrintCopy(Int32.Parse(itemNumber));
+                                        TitanPosApi.PrintCopy(chequeNumber);
                                     }
                                 }
                             }
@@ -165,7 +165,7 @@ namespace Resto.Front.Api.TitanPosPlugin
                                 "Закрыть");
                                 if (yesNoResult)
                                 {
-                                    TitanPosApi.PrintCopy(Int32.Parse(itemNumber));
+                                    TitanPosApi.PrintCopy(chequeNumber);
                                 }
                             }
                         }
