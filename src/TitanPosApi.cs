@@ -70,7 +70,7 @@ namespace Resto.Front.Api.TitanPosPlugin
 
             error = CheckError(init, out status);
 
-            if (status == "1") error = null;
+            if (status == ResponseCodes.InitSuccess) error = null;
 
             if (!string.IsNullOrEmpty(error))
                 return;
@@ -101,7 +101,7 @@ namespace Resto.Front.Api.TitanPosPlugin
             }
             error = CheckError(open, out error_code);
 
-            if (error_code == "4")
+            if (error_code == ResponseCodes.SessionAlreadyOpen)
             {
                 PluginContext.Log.Info("Сеанс уже открыт");
                 error = null;

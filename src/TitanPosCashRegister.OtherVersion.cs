@@ -168,13 +168,13 @@ namespace Resto.Front.Api.TitanPosPlugin
 
             // When OpenShift returns "11", the session is closed and opening the shift is tried
             // once more. A second "11" returns the register data without checking error.
-            if (!String.IsNullOrEmpty(json) && json == "11")
+            if (!String.IsNullOrEmpty(json) && json == ResponseCodes.ShiftClosed)
             {
                 TitanPosApi.CloseSession(user.Name, out error);
                 TitanPosApi.OpenShift(out error, out json);
             }
 
-            if (!String.IsNullOrEmpty(json) && json == "11")
+            if (!String.IsNullOrEmpty(json) && json == ResponseCodes.ShiftClosed)
             {
                 return GetCashRegisterData();
             }
@@ -254,7 +254,7 @@ namespace Resto.Front.Api.TitanPosPlugin
             Report report = TitanPosApi.XReport(out var error, out var resultDescription);
 
             // A closed shift is reported as an all-null result instead of an error.
-            if (resultDescription == "AVQFR_SHIFT_IS_CLOSED")
+            if (resultDescription == ResponseCodes.ShiftClosedError)
             {
                 return new CashRegisterResult(null, null, null, null, null, null, null, null, null, null, null);
             }
@@ -267,7 +267,7 @@ namespace Resto.Front.Api.TitanPosPlugin
         {
             Report report = TitanPosApi.XReport(out var error, out var resultDescription);
 
-            if (resultDescription == "AVQFR_SHIFT_IS_CLOSED")
+            if (resultDescription == ResponseCodes.ShiftClosedError)
             {
                 return new CashRegisterResult(null, null, null, null, null, null, null, null, null, null, null);
             }
@@ -372,14 +372,14 @@ namespace Resto.Front.Api.TitanPosPlugin
         {
             PluginContext.Log.InfoFormat("Pay In: '{0} ({1})'", task.Sum, cashier?.Name);
             TitanPosApi.PayIn(task.Sum, cashier.Name, out var error, out string desc);
-            if (desc == "AVQFR_SHIFT_IS_CLOSED")
+            if (desc == ResponseCodes.ShiftClosedError)
             {
                 return new CashRegisterResult(null, null, null, null, null, null, null, null, null, null, null);
             }
             CheckError(error);
 
             Report report = TitanPosApi.XReport(out error, out desc);
-            if (desc == "AVQFR_SHIFT_IS_CLOSED")
+            if (desc == ResponseCodes.ShiftClosedError)
             {
                 return new CashRegisterResult(null, null, null, null, null, null, null, null, null, null, null);
             }

@@ -180,7 +180,7 @@ namespace Resto.Front.Api.TitanPosPlugin
 
             // When OpenShift reports session "11", the session is closed for this user and the
             // shift opening is tried once more.
-            if (!string.IsNullOrEmpty(session) && session == "11")
+            if (!string.IsNullOrEmpty(session) && session == ResponseCodes.ShiftClosed)
             {
                 TitanPosApi.CloseSession(user.Name, out error);
                 TitanPosApi.OpenShift(out error, out session);
@@ -188,7 +188,7 @@ namespace Resto.Front.Api.TitanPosPlugin
 
             // If the retry still reports "11", the register data is returned without checking the
             // error.
-            if (!string.IsNullOrEmpty(session) && session == "11")
+            if (!string.IsNullOrEmpty(session) && session == ResponseCodes.ShiftClosed)
             {
                 return GetCashRegisterData();
             }
@@ -280,7 +280,7 @@ namespace Resto.Front.Api.TitanPosPlugin
         public CashRegisterResult GetCashRegisterData(GetCashRegisterStatusTask task)
         {
             var report = TitanPosApi.XReport(out var error, out var errorcode);
-            if (error == "AVQFR_SHIFT_IS_CLOSED") return new CashRegisterResult(null, null, null);
+            if (error == ResponseCodes.ShiftClosedError) return new CashRegisterResult(null, null, null);
             CheckError(error);
             return new CashRegisterResult(
                 GetCashSum(report),
@@ -299,7 +299,7 @@ namespace Resto.Front.Api.TitanPosPlugin
         {
             var report = TitanPosApi.XReport(out var error, out var errorcode);
 
-            if (error == "AVQFR_SHIFT_IS_CLOSED") return new CashRegisterResult(null, null, null);
+            if (error == ResponseCodes.ShiftClosedError) return new CashRegisterResult(null, null, null);
             
             CheckError(error);
 
@@ -456,11 +456,11 @@ namespace Resto.Front.Api.TitanPosPlugin
             // A closed shift, reported either by the deposit or by the X report that follows,
             // returns a result holding only nulls instead of throwing.
             TitanPosApi.PayIn(task.Sum, cashier.Name, out var error, out var errorcode);
-            if (error == "AVQFR_SHIFT_IS_CLOSED") return new CashRegisterResult(null, null, null);
+            if (error == ResponseCodes.ShiftClosedError) return new CashRegisterResult(null, null, null);
             CheckError(error);
             var report = TitanPosApi.XReport(out error, out errorcode);
 
-            if (error == "AVQFR_SHIFT_IS_CLOSED") return new CashRegisterResult(null, null, null);
+            if (error == ResponseCodes.ShiftClosedError) return new CashRegisterResult(null, null, null);
 
             CheckError(error);
 
