@@ -172,17 +172,17 @@ namespace Resto.Front.Api.TitanPosPlugin
         {
             var method = "getDocument";
             var request = new Message { TitanKey = Properties.Settings.Default.session, AdditionalData = GetAdditionalData("ChequeNumber", check_number) };
-            var print = Send<Sale>(method, request, out string error);
+            var receipt = Send<Sale>(method, request, out string error);
 
             if (!string.IsNullOrEmpty(error))
                 return null;
 
-            error = CheckError(print, out _);
+            error = CheckError(receipt, out _);
 
             if (!string.IsNullOrEmpty(error))
                 return null;
 
-            return print;
+            return receipt;
         }
         /// <summary>
         /// Same request as GetReceipt, but sent to the printCopy method so the service prints the
@@ -348,7 +348,7 @@ namespace Resto.Front.Api.TitanPosPlugin
         }
 
         /// <summary>
-        /// In rest mode nothing is sent, so sale_response stays null and CheckError turns it into
+        /// In rest mode nothing is sent, so refund_response stays null and CheckError turns it into
         /// the fixed error text, which makes the method return null with that error. Otherwise the
         /// receipt is sent to the same "check" method that Sale uses.
         /// </summary>
@@ -358,20 +358,20 @@ namespace Resto.Front.Api.TitanPosPlugin
 
             request.Lines = CombineItems(request.Lines);
 
-            Deposit sale_response;
+            Deposit refund_response;
             if (Properties.Settings.Default.rest)
             {
-                sale_response = null;
+                refund_response = null;
             }
             else
             {
                 request.TitanKey = Properties.Settings.Default.session;
-                sale_response = Send<Deposit>("check", request, out error);
+                refund_response = Send<Deposit>("check", request, out error);
             }
 
-            error = CheckError(sale_response, out string error_code);
+            error = CheckError(refund_response, out string error_code);
 
-            return string.IsNullOrEmpty(error) ? sale_response : null;
+            return string.IsNullOrEmpty(error) ? refund_response : null;
         }
         /// <summary>
         /// Cancels a receipt by number through the rollback method, after a certificate check. It
@@ -403,14 +403,14 @@ namespace Resto.Front.Api.TitanPosPlugin
             error_code = null;
             var method = "xReport";
             var request = new Message { TitanKey = Properties.Settings.Default.session, AdditionalData = GetAdditionalData("NoPrint", true) };
-            var print = Send<Report>(method, request, out error);
+            var report = Send<Report>(method, request, out error);
 
             if (!string.IsNullOrEmpty(error))
                 return null;
 
-            error = CheckError(print, out error_code);
+            error = CheckError(report, out error_code);
 
-            return string.IsNullOrEmpty(error) ? print : null;
+            return string.IsNullOrEmpty(error) ? report : null;
         }
         /// <summary>
         /// Same request as XReport with NoPrint false, so the service also prints the report.
@@ -559,17 +559,17 @@ namespace Resto.Front.Api.TitanPosPlugin
 
             var method = "moneyOrder";
             var request = new Message { TitanKey = Properties.Settings.Default.session, AdditionalData = GetAdditionalData("TotalSum", sum, "IsDeposit", false) };
-            var payin = Send<Deposit>(method, request, out error);
+            var payout = Send<Deposit>(method, request, out error);
 
             if (!string.IsNullOrEmpty(error))
                 return null;
 
-            error = CheckError(payin, out _);
+            error = CheckError(payout, out _);
 
             if (!string.IsNullOrEmpty(error))
                 return null;
 
-            return payin;
+            return payout;
         }
 
         /// <summary>

@@ -154,10 +154,10 @@ namespace Resto.Front.Api.TitanPosPlugin
         {
             Properties.Settings.Default.userId = user.Id;
             Properties.Settings.Default.Save();
-            TitanPosApi.OpenSession(user.Name, out var error, out var json);
+            TitanPosApi.OpenSession(user.Name, out var error, out var error_code);
             CheckError(error);
 
-            TitanPosApi.OpenShift(out error, out json);
+            TitanPosApi.OpenShift(out error, out error_code);
 
             // The order statistics are reset to an empty list, so the Z report counts only orders
             // from this shift.
@@ -168,13 +168,13 @@ namespace Resto.Front.Api.TitanPosPlugin
 
             // When OpenShift returns "11", the session is closed and opening the shift is tried
             // once more. A second "11" returns the register data without checking error.
-            if (!String.IsNullOrEmpty(json) && json == ResponseCodes.ShiftClosed)
+            if (!String.IsNullOrEmpty(error_code) && error_code == ResponseCodes.ShiftClosed)
             {
                 TitanPosApi.CloseSession(user.Name, out error);
-                TitanPosApi.OpenShift(out error, out json);
+                TitanPosApi.OpenShift(out error, out error_code);
             }
 
-            if (!String.IsNullOrEmpty(json) && json == ResponseCodes.ShiftClosed)
+            if (!String.IsNullOrEmpty(error_code) && error_code == ResponseCodes.ShiftClosed)
             {
                 return GetCashRegisterData();
             }

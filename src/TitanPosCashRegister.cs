@@ -104,22 +104,21 @@ namespace Resto.Front.Api.TitanPosPlugin
         {
             try
             {
-                // This local shadows the static field of the same name and wraps the raw settings
-                // in typed accessors. Every value must reach TitanPosApi before Init, because the
-                // later API calls read these static fields.
-                var cashRegisterSettings = new TitanPosCashRegisterSettings(TitanPosCashRegister.cashRegisterSettings);
-                TitanPosApi.Server = cashRegisterSettings.IpAddressSetting.Value;
-                TitanPosApi.Token = cashRegisterSettings.TokenSetting.Value;
-                TitanPosApi.Pin = cashRegisterSettings.PinSetting.Value;
-                TitanPosApi.vendorId = cashRegisterSettings.PrinterVendorSetting.Value;
-                TitanPosApi.productId = cashRegisterSettings.PrinterProductSetting.Value;
-                TitanPosApi.spoolName = cashRegisterSettings.SpoolNameSetting.Value;
-                TitanPosApi.tradeName = cashRegisterSettings.TradeNameSetting.Value;
-                TitanPosApi.prepaymentName = cashRegisterSettings.PrepaymentNameSetting.Value;
-                TitanPosApi.printerFeed = cashRegisterSettings.PrinterFeedSetting.Value;
-                TitanPosApi.printercp866 = cashRegisterSettings.PrinterEncodingSetting.Value;
-                TitanPosApi.lineWidth = cashRegisterSettings.LineWidthSetting.Value;
-                TitanPosApi.setOrders = cashRegisterSettings.SetOrdersSetting;
+                // Wraps the raw settings in typed accessors. Every value must reach TitanPosApi
+                // before Init, because the later API calls read these static fields.
+                var settings = new TitanPosCashRegisterSettings(cashRegisterSettings);
+                TitanPosApi.Server = settings.IpAddressSetting.Value;
+                TitanPosApi.Token = settings.TokenSetting.Value;
+                TitanPosApi.Pin = settings.PinSetting.Value;
+                TitanPosApi.vendorId = settings.PrinterVendorSetting.Value;
+                TitanPosApi.productId = settings.PrinterProductSetting.Value;
+                TitanPosApi.spoolName = settings.SpoolNameSetting.Value;
+                TitanPosApi.tradeName = settings.TradeNameSetting.Value;
+                TitanPosApi.prepaymentName = settings.PrepaymentNameSetting.Value;
+                TitanPosApi.printerFeed = settings.PrinterFeedSetting.Value;
+                TitanPosApi.printercp866 = settings.PrinterEncodingSetting.Value;
+                TitanPosApi.lineWidth = settings.LineWidthSetting.Value;
+                TitanPosApi.setOrders = settings.SetOrdersSetting;
 
                 // The token doubles as the register serial number.
                 serial = TitanPosApi.Token;
@@ -135,7 +134,7 @@ namespace Resto.Front.Api.TitanPosPlugin
                 {
                     // Init's error was checked above, so only the session-opening error is left
                     // to check below.
-                    TitanPosApi.OpenSession(PluginContext.Operations.GetUserById(Properties.Settings.Default.userId).Name, out error, out string session);
+                    TitanPosApi.OpenSession(PluginContext.Operations.GetUserById(Properties.Settings.Default.userId).Name, out error, out _);
                 }
 
 
@@ -167,9 +166,9 @@ namespace Resto.Front.Api.TitanPosPlugin
             Properties.Settings.Default.userId = user.Id;
             Properties.Settings.Default.Save();
 
-            TitanPosApi.OpenSession(user.Name, out string error, out string session);
+            TitanPosApi.OpenSession(user.Name, out string error, out string error_code);
             CheckError(error);
-            TitanPosApi.OpenShift(out error, out session);
+            TitanPosApi.OpenShift(out error, out error_code);
 
             // Starts the shift with an empty order list, so DoZReport counts only the orders
             // registered during this shift.
@@ -178,17 +177,17 @@ namespace Resto.Front.Api.TitanPosPlugin
                 data.orders = new List<TitanPosOrder>();
             });
 
-            // When OpenShift reports session "11", the session is closed for this user and the
+            // When OpenShift reports code "11", the session is closed for this user and the
             // shift opening is tried once more.
-            if (!string.IsNullOrEmpty(session) && session == ResponseCodes.ShiftClosed)
+            if (!string.IsNullOrEmpty(error_code) && error_code == ResponseCodes.ShiftClosed)
             {
                 TitanPosApi.CloseSession(user.Name, out error);
-                TitanPosApi.OpenShift(out error, out session);
+                TitanPosApi.OpenShift(out error, out error_code);
             }
 
             // If the retry still reports "11", the register data is returned without checking the
             // error.
-            if (!string.IsNullOrEmpty(session) && session == ResponseCodes.ShiftClosed)
+            if (!string.IsNullOrEmpty(error_code) && error_code == ResponseCodes.ShiftClosed)
             {
                 return GetCashRegisterData();
             }
@@ -516,16 +515,16 @@ namespace Resto.Front.Api.TitanPosPlugin
         /// </summary>
         public CashRegisterDriverParameters GetCashRegisterDriverParameters()
         {
-            TitanPosConfiguration.CashRegisterDriverParameters.TryGetValue("IsCancellationSupported".ToUpper(), out string key);
-            var isCancellationSupported = key.ToBoolOrDefault(false);
+            TitanPosConfiguration.CashRegisterDriverParameters.TryGetValue("IsCancellationSupported".ToUpper(), out string isCancellationSupportedValue);
+            var isCancellationSupported = isCancellationSupportedValue.ToBoolOrDefault(false);
 
-            TitanPosConfiguration.CashRegisterDriverParameters.TryGetValue("ZeroCashOnClose".ToUpper(), out string key2);
-            var zeroCashOnClose = key2.ToBoolOrDefault(true);
+            TitanPosConfiguration.CashRegisterDriverParameters.TryGetValue("ZeroCashOnClose".ToUpper(), out string zeroCashOnCloseValue);
+            var zeroCashOnClose = zeroCashOnCloseValue.ToBoolOrDefault(true);
 
-            TitanPosConfiguration.CashRegisterDriverParameters.TryGetValue("Font0Width".ToUpper(), out string key3);
+            TitanPosConfiguration.CashRegisterDriverParameters.TryGetValue("Font0Width".ToUpper(), out string font0WidthValue);
 
             var font0Width = 38;
-            if (int.TryParse(key3, out var width))
+            if (int.TryParse(font0WidthValue, out var width))
             {
                 font0Width = width;
             }
@@ -669,15 +668,15 @@ namespace Resto.Front.Api.TitanPosPlugin
                         if (chequeTask.Sales.Any(x => x.Code == Properties.Settings.Default.cash_service_article))
                         {
                             PluginContext.Log.Info("Issuing Cash");
-                            var remainer =
+                            var cash_service_sale =
                                 chequeTask.Sales.FirstOrDefault(x =>
                                     x.Code == Properties.Settings.Default.cash_service_article);
-                            cash_sum = remainer?.Sum ?? 0;
-                            data_cheque = TitanPosApi.IssuingCash(remainer.Sum ?? 0, out error);
+                            cash_sum = cash_service_sale?.Sum ?? 0;
+                            data_cheque = TitanPosApi.IssuingCash(cash_service_sale.Sum ?? 0, out error);
 
                             CheckErrorPayment(error);
 
-                            chequeTask.Sales.Remove(remainer);
+                            chequeTask.Sales.Remove(cash_service_sale);
                         }
                     }
 

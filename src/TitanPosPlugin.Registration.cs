@@ -142,8 +142,8 @@ namespace Resto.Front.Api.TitanPosPlugin
                         
                         if (response != null)
                         {
-                            string costumText = GetChequeText(response);
-                            String[] strlist = costumText.Split(new char[] { '\n', '\r' }, StringSplitOptions.RemoveEmptyEntries);
+                            string chequeText = GetChequeText(response);
+                            String[] strlist = chequeText.Split(new char[] { '\n', '\r' }, StringSplitOptions.RemoveEmptyEntries);
 
                             // Long receipts are shown in two popups: the first 20 lines, then the
                             // rest with the print option.
@@ -161,7 +161,7 @@ namespace Resto.Front.Api.TitanPosPlugin
                             }
                             else
                             {
-                                bool yesNoResult = obj.Item1.ShowYesNoPopup("Информация о чеке", costumText, "Распечатать",
+                                bool yesNoResult = obj.Item1.ShowYesNoPopup("Информация о чеке", chequeText, "Распечатать",
                                 "Закрыть");
                                 if (yesNoResult)
                                 {

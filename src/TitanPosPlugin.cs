@@ -332,13 +332,13 @@ namespace Resto.Front.Api.TitanPosPlugin
             }
         }
 
-        public void OnNext(IReadOnlyList<IUser> ctx)
+        public void OnNext(IReadOnlyList<IUser> users)
         {
             try
             {
                 // Only the first user with an open session and a role whose name matches the
                 // cashier_role setting gets a TitanPos session; the loop stops there.
-                foreach (var user in ctx)
+                foreach (var user in users)
                 {
                     PluginContext.Log.Info($"User {user.Name} session is {user.IsSessionOpen}");
                     if (user.IsSessionOpen)
