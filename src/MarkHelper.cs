@@ -43,7 +43,7 @@ namespace Resto.Front.Api.TitanPosPlugin
                 return false;
 
             //недопустимые символы в остальных символах
-            if (code.Substring(2,14).Any(x=> !int.TryParse(x.ToString()??"", out int result)))
+            if (code.Substring(2,14).Any(x=> !int.TryParse(x.ToString(), out _)))
             {
                 return false;
             }

@@ -74,8 +74,7 @@ namespace Resto.Front.Api.TitanPosPlugin
             {
                 var settings = new JsonSerializerSettings() { ReferenceLoopHandling=ReferenceLoopHandling.Ignore};
                 var json = JsonConvert.SerializeObject(data,settings);
-                var obj = JsonConvert.DeserializeObject<T>(json,settings);
-                return obj;
+                return JsonConvert.DeserializeObject<T>(json,settings);
             }
         }
 

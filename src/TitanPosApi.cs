@@ -58,17 +58,12 @@ namespace Resto.Front.Api.TitanPosPlugin
         /// </summary>
         public static void Init(out string error)
         {
-            string method;
-            
-            method = "init";
-            var init = Send<Message>(method, new Message { TitanKey = Properties.Settings.Default.session ?? Properties.Settings.Default.init_session_key }, out error);            
+            var init = Send<Message>("init", new Message { TitanKey = Properties.Settings.Default.session ?? Properties.Settings.Default.init_session_key }, out error);
 
             if (!string.IsNullOrEmpty(error))
                 return;
-            
-            string status;
 
-            error = CheckError(init, out status);
+            error = CheckError(init, out string status);
 
             if (status == ResponseCodes.InitSuccess) error = null;
 
@@ -90,9 +85,7 @@ namespace Resto.Front.Api.TitanPosPlugin
         /// </summary>
         public static void OpenSession(string cashierName, out string error, out string error_code)
         {
-            var method = "open";
-            
-            var open = Send<Message>(method, new Message { TitanKey = Properties.Settings.Default.session, AdditionalData = GetAdditionalData("Pin", Pin, "Cashier", cashierName) }, out error);
+            var open = Send<Message>("open", new Message { TitanKey = Properties.Settings.Default.session, AdditionalData = GetAdditionalData("Pin", Pin, "Cashier", cashierName) }, out error);
 
             if (!string.IsNullOrEmpty(error))
             {
@@ -130,7 +123,7 @@ namespace Resto.Front.Api.TitanPosPlugin
             if (!string.IsNullOrEmpty(error))
                 return;
 
-            error = CheckError(print, out string error_code);
+            error = CheckError(print, out _);
         }
         /// <summary>
         /// Builds a dictionary from alternating key/value arguments, e.g. ("Pin", "1234",
@@ -170,9 +163,8 @@ namespace Resto.Front.Api.TitanPosPlugin
         /// </summary>
         internal static Sale GetReceipt(int? check_number)
         {
-            var method = "getDocument";
             var request = new Message { TitanKey = Properties.Settings.Default.session, AdditionalData = GetAdditionalData("ChequeNumber", check_number) };
-            var receipt = Send<Sale>(method, request, out string error);
+            var receipt = Send<Sale>("getDocument", request, out string error);
 
             if (!string.IsNullOrEmpty(error))
                 return null;
@@ -190,9 +182,8 @@ namespace Resto.Front.Api.TitanPosPlugin
         /// </summary>
         public static Sale PrintCopy(int? check_number)
         {
-            var method = "printCopy";
             var request = new Message { TitanKey = Properties.Settings.Default.session, AdditionalData = GetAdditionalData("ChequeNumber", check_number) };
-            var print = Send<Sale>(method, request, out string error);
+            var print = Send<Sale>("printCopy", request, out string error);
 
             if (!string.IsNullOrEmpty(error))
                 return null;
@@ -210,7 +201,6 @@ namespace Resto.Front.Api.TitanPosPlugin
         /// </summary>
         internal static void SetOrders(int orders_count, decimal orders_sum, int orders_cancel_count, decimal orders_cancel_sum, int orders_correction_count, decimal orders_correction_sum, int orders_closed_count, decimal orders_closed_sum, int orders_moved_count, decimal orders_moved_sum)
         {
-            var method = "setOrders";
             var request = new Message
             {
                 TitanKey = Properties.Settings.Default.session,
@@ -227,7 +217,7 @@ namespace Resto.Front.Api.TitanPosPlugin
                     "OrdersMovedCount", orders_moved_count,
                     "OrdersMovedSum", orders_moved_sum)
             };
-            var setorders = Send<Deposit>(method, request, out string error);
+            var setorders = Send<Deposit>("setOrders", request, out string error);
 
             if (!string.IsNullOrEmpty(error))
                 return;
@@ -294,8 +284,6 @@ namespace Resto.Front.Api.TitanPosPlugin
                         Properties.Settings.Default.session = response.TitanKey;
 
                     Properties.Settings.Default.Save();
-
-                    CheckError(response, out string status);
 
                     return response;
                 }
@@ -369,7 +357,7 @@ namespace Resto.Front.Api.TitanPosPlugin
                 refund_response = Send<Deposit>("check", request, out error);
             }
 
-            error = CheckError(refund_response, out string error_code);
+            error = CheckError(refund_response, out _);
 
             return string.IsNullOrEmpty(error) ? refund_response : null;
         }
@@ -385,9 +373,8 @@ namespace Resto.Front.Api.TitanPosPlugin
                 return null;
             }
 
-            var method = "rollback";
             var request = new Message { TitanKey = Properties.Settings.Default.session, AdditionalData = GetAdditionalData("ChequeNumber", value) };
-            var rollback = Send<Deposit>(method, request, out error);
+            var rollback = Send<Deposit>("rollback", request, out error);
 
             if (!string.IsNullOrEmpty(error))
                 return null;
@@ -401,9 +388,8 @@ namespace Resto.Front.Api.TitanPosPlugin
         public static Report XReport(out string error, out string error_code)
         {
             error_code = null;
-            var method = "xReport";
             var request = new Message { TitanKey = Properties.Settings.Default.session, AdditionalData = GetAdditionalData("NoPrint", true) };
-            var report = Send<Report>(method, request, out error);
+            var report = Send<Report>("xReport", request, out error);
 
             if (!string.IsNullOrEmpty(error))
                 return null;
@@ -417,9 +403,8 @@ namespace Resto.Front.Api.TitanPosPlugin
         /// </summary>
         public static Report XReportPrint(out string error)
         {
-            var method = "xReport";
             var request = new Message { TitanKey = Properties.Settings.Default.session, AdditionalData = GetAdditionalData("NoPrint", false) };
-            var print = Send<Report>(method, request, out error);
+            var print = Send<Report>("xReport", request, out error);
 
             if (!string.IsNullOrEmpty(error))
                 return null;
@@ -457,7 +442,7 @@ namespace Resto.Front.Api.TitanPosPlugin
                 sale_response = Send<Deposit>("check", request, out error);
             }
 
-            error = CheckError(sale_response, out string error_code);
+            error = CheckError(sale_response, out _);
 
             return string.IsNullOrEmpty(error) ? sale_response : null;
         }
@@ -505,9 +490,8 @@ namespace Resto.Front.Api.TitanPosPlugin
                 return null;
             }
 
-            var method = "moneyOrder";
             var request = new Message { TitanKey = Properties.Settings.Default.session, AdditionalData = GetAdditionalData("TotalSum", sum, "IsDeposit", true) };
-            var payin = Send<Deposit>(method, request, out error);
+            var payin = Send<Deposit>("moneyOrder", request, out error);
             
             if (!string.IsNullOrEmpty(error))
                 return null;
@@ -528,10 +512,9 @@ namespace Resto.Front.Api.TitanPosPlugin
         /// </summary>
         private static void CheckCertificate(out string error)
         {
-            string method = "checkCertificate";
             var request = new Message { TitanKey = Properties.Settings.Default.session };
 
-            var response = Send<CertificateResponse>(method, request, out error);
+            var response = Send<CertificateResponse>("checkCertificate", request, out error);
 
             if (response == null && !string.IsNullOrEmpty(error))
                 return;
@@ -557,9 +540,8 @@ namespace Resto.Front.Api.TitanPosPlugin
                 return null;
             }
 
-            var method = "moneyOrder";
             var request = new Message { TitanKey = Properties.Settings.Default.session, AdditionalData = GetAdditionalData("TotalSum", sum, "IsDeposit", false) };
-            var payout = Send<Deposit>(method, request, out error);
+            var payout = Send<Deposit>("moneyOrder", request, out error);
 
             if (!string.IsNullOrEmpty(error))
                 return null;
@@ -584,9 +566,8 @@ namespace Resto.Front.Api.TitanPosPlugin
                 return null;
             }
 
-            var method = "issuingCash";
             var request = new Message { TitanKey = Properties.Settings.Default.session, AdditionalData = GetAdditionalData("TotalSum", sum) };
-            var issuing = Send<Deposit>(method, request, out error);
+            var issuing = Send<Deposit>("issuingCash", request, out error);
 
             if (!string.IsNullOrEmpty(error))
                 return null;
@@ -729,15 +710,14 @@ namespace Resto.Front.Api.TitanPosPlugin
         /// </summary>
         internal static void PrintText(string text)
         {
-            var method = "printText";            
             var request = new Message { TitanKey = Properties.Settings.Default.session, AdditionalData = GetAdditionalData("Text", text) };
-            var printing = Send<Deposit>(method, request, out string error);
+            var printing = Send<Deposit>("printText", request, out string error);
 
             // CheckError runs only after a transport success, because a transport failure already
             // set error and may have left printing null.
             if (string.IsNullOrEmpty(error))
             {
-                error = CheckError(printing, out string status);
+                error = CheckError(printing, out _);
             }
             
             if (!string.IsNullOrEmpty(error))

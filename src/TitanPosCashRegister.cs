@@ -278,7 +278,7 @@ namespace Resto.Front.Api.TitanPosPlugin
         /// </summary>
         public CashRegisterResult GetCashRegisterData(GetCashRegisterStatusTask task)
         {
-            var report = TitanPosApi.XReport(out var error, out var errorcode);
+            var report = TitanPosApi.XReport(out var error, out _);
             if (error == ResponseCodes.ShiftClosedError) return new CashRegisterResult(null, null, null);
             CheckError(error);
             return new CashRegisterResult(
@@ -296,7 +296,7 @@ namespace Resto.Front.Api.TitanPosPlugin
         /// </summary>
         public CashRegisterResult GetCashRegisterData()
         {
-            var report = TitanPosApi.XReport(out var error, out var errorcode);
+            var report = TitanPosApi.XReport(out var error, out _);
 
             if (error == ResponseCodes.ShiftClosedError) return new CashRegisterResult(null, null, null);
             
@@ -323,9 +323,8 @@ namespace Resto.Front.Api.TitanPosPlugin
 
             PluginContext.Log.Info(JsonConvert.SerializeObject(TitanPosPlugin.OrderCounter.Snapshot(), new JsonSerializerSettings { ReferenceLoopHandling = ReferenceLoopHandling.Ignore }));
 
-            var cop = TitanPosPlugin.OrderCounter.Snapshot();
             // A missing list is treated as empty, so every count and sum sent below is zero.
-            var orders = cop.orders ?? new List<TitanPosOrder>();
+            var orders = TitanPosPlugin.OrderCounter.Snapshot().orders ?? new List<TitanPosOrder>();
             var check_count = orders.Count;
             var sum = orders.Sum(x => x.ResultSum);
 
@@ -454,10 +453,10 @@ namespace Resto.Front.Api.TitanPosPlugin
 
             // A closed shift, reported either by the deposit or by the X report that follows,
             // returns a result holding only nulls instead of throwing.
-            TitanPosApi.PayIn(task.Sum, cashier.Name, out var error, out var errorcode);
+            TitanPosApi.PayIn(task.Sum, cashier.Name, out var error, out _);
             if (error == ResponseCodes.ShiftClosedError) return new CashRegisterResult(null, null, null);
             CheckError(error);
-            var report = TitanPosApi.XReport(out error, out errorcode);
+            var report = TitanPosApi.XReport(out error, out _);
 
             if (error == ResponseCodes.ShiftClosedError) return new CashRegisterResult(null, null, null);
 
@@ -480,7 +479,7 @@ namespace Resto.Front.Api.TitanPosPlugin
             TitanPosApi.PayOut(task.Sum, cashier.Name, out var error);
             CheckError(error);
 
-            var report = TitanPosApi.XReport(out error, out var errorcode);
+            var report = TitanPosApi.XReport(out error, out _);
 
             CheckError(error);
 
@@ -606,7 +605,6 @@ namespace Resto.Front.Api.TitanPosPlugin
                     // and no refund or cancellation has cleared the record since.
                     var is_same=chequeTask.OrderId == Properties.Settings.Default.last_cheque ;
 
-                    TitanPosPlugin.OrderData.GetData(chequeTask.OrderId);
                     Deposit data_cheque = null;
                     if (is_same)
                     {
@@ -640,7 +638,7 @@ namespace Resto.Front.Api.TitanPosPlugin
                     Properties.Settings.Default.last_cheque_number = 0;
                     Properties.Settings.Default.Save();
 
-                    var report = TitanPosApi.XReport(out error, out var errorcode);
+                    var report = TitanPosApi.XReport(out error, out _);
 
                     CheckErrorPayment(error);
 
@@ -704,14 +702,14 @@ namespace Resto.Front.Api.TitanPosPlugin
 
                     // Sales raise the plugin counters by the cash part and by the cash plus card
                     // total.
-                    TitanPosPlugin.ChangeCounter(chequeTask.CashPayment - 0,
+                    TitanPosPlugin.ChangeCounter(chequeTask.CashPayment,
                         chequeTask.CashPayment +
                         (chequeTask.CardPayments.Sum(a => a.Sum)));
 
                     // Records which cheque number belongs to this order.
                     TitanPosPlugin.OrderData.AddData(new StorageData { orderId = chequeTask.OrderId, number = data_cheque.Number });
 
-                    var report = TitanPosApi.XReport(out error, out var errorcode);
+                    var report = TitanPosApi.XReport(out error, out _);
 
                     CheckErrorPayment(error);
 
@@ -781,7 +779,6 @@ namespace Resto.Front.Api.TitanPosPlugin
             result.Footer = TitanPosApi.GetChequeText(chequeTask.TextAfterCheque?.Markup);
             result.Lines = GetItems(chequeTask);
             result.Payments = GetPayments(chequeTask, cash_sum);
-            var prepay = 0m;
 
             // This branch only logs the prepaid order; it does not change the request.
             if (order != null && order.WasPrepaid && chequeTask.PrepaymentSum == 0)
@@ -794,7 +791,7 @@ namespace Resto.Front.Api.TitanPosPlugin
             // them.
             result.DiscountSum = result.Lines.Sum(a => a.DiscountSum);
             result.Refund = chequeTask.IsRefund;
-            result.TotalSum = chequeTask.ResultSum = chequeTask.ResultSum - (cash_sum+prepay);
+            result.TotalSum = chequeTask.ResultSum = chequeTask.ResultSum - cash_sum;
 
             return result;
         }
@@ -872,7 +869,7 @@ namespace Resto.Front.Api.TitanPosPlugin
 
             foreach (var payment in payments)
             {
-                var payment_sum = Math.Round(payment.Sum * sum / (full), 2);
+                var payment_sum = Math.Round(payment.Sum * sum / full, 2);
 
                 PluginContext.Log.Info("Rest_sum: " + rest_sum);
 

@@ -54,8 +54,8 @@ namespace Resto.Front.Api.TitanPosPlugin
             {
                 new FiscalRegisterTaxItem("tax0", true, false, decimal.Zero, "НДС 0%"),
                 new FiscalRegisterTaxItem("tax10", true, false, 10m, "НДС 10%"),
-                new FiscalRegisterTaxItem("tax20", true, false, decimal.Parse("20"), "НДС 20%"),
-                new FiscalRegisterTaxItem("tax25", true, false, decimal.Parse("25"), "НДС 25%")
+                new FiscalRegisterTaxItem("tax20", true, false, 20m, "НДС 20%"),
+                new FiscalRegisterTaxItem("tax25", true, false, 25m, "НДС 25%")
             };
 
             return new CashRegisterSettings

@@ -69,9 +69,7 @@ namespace Resto.Front.Api.TitanPosPlugin
 
                 subscriptions.Add(
                     PluginContext.Operations.AddButtonToPluginsMenu("TitanPos: Установить кассиром текущего пользователя", obj => {
-                        string error, errorMessage;
-                        TitanPosApi.OpenSession(PluginContext.Operations.GetCurrentUser().Name, out error, out errorMessage);
-
+                        TitanPosApi.OpenSession(PluginContext.Operations.GetCurrentUser().Name, out _, out _);
                     }));
 
                 subscriptions.Add(
@@ -108,8 +106,7 @@ namespace Resto.Front.Api.TitanPosPlugin
                         int? num = (obj.Item1.ShowInputDialog("Введите номер отчета", InputDialogTypes.Number, 0) as NumberInputDialogResult)?.Number;
                         if (num != null)
                         {
-                            string errorMessage;
-                            TitanPosApi.PrintZCopy(num.Value, out errorMessage);
+                            TitanPosApi.PrintZCopy(num.Value, out string errorMessage);
                             if (!String.IsNullOrEmpty(errorMessage))
                             {
                                 obj.Item1.ShowErrorPopup(errorMessage);

@@ -100,12 +100,9 @@ namespace Resto.Front.Api.TitanPosPlugin
                 if (response.Lines != null)
                 {
                     chequeText += "\nСостав чека:\n";
-                    if (response.Lines != null)
+                    foreach (var item in response.Lines)
                     {
-                        foreach (var item in response.Lines)
-                        {
-                            chequeText += GetItemText(item);
-                        }
+                        chequeText += GetItemText(item);
                     }
                 }
 
